@@ -22,8 +22,8 @@ static class Run
     public static string Copy(string from)
     {
         string to = Path.Combine(Path.GetTempPath(), "hexxit-" + Guid.NewGuid().ToString("N"));
-        foreach (string d in Directory.GetDirectories(from, "*", SearchOption.AllDirectories)) Directory.CreateDirectory(d.Replace(from, to));
         Directory.CreateDirectory(to);
+        foreach (string d in Directory.GetDirectories(from, "*", SearchOption.AllDirectories)) Directory.CreateDirectory(d.Replace(from, to));
         foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) File.Copy(f, f.Replace(from, to));
         return to;
     }
