@@ -67,7 +67,7 @@ public class LauncherTests
 {
     static string Install(string script = null)
     {
-        string dir = Run.Copy(Run.Output("001_part"));
+        string dir = Run.Copy(Run.Output("HexxitLauncher"));
         if (script != null) File.WriteAllText(Path.Combine(dir, "Launcher.ps1"), script);
         return dir;
     }
@@ -98,7 +98,7 @@ public class LauncherTests
 
 public class ServerTests
 {
-    static readonly string Exe = Path.Combine(Run.Output("002_part"), "HexxitServer.exe");
+    static readonly string Exe = Path.Combine(Run.Output("HexxitServer"), "HexxitServer.exe");
     static readonly string Java = Path.Combine(Run.Root, "stubs", "java");
     readonly string root = Run.Copy(Path.Combine(Run.Root, "stubs", "server"));
     readonly int port;
