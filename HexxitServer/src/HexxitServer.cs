@@ -25,7 +25,7 @@ using System.Windows.Forms;
 internal static class HexxitServer
 {
     /// <summary>
-    /// Shared by Object for reading and by Main for writing the report; deserialized JSON objects
+    /// Shared by ReadJson for reading and by Main for writing the report; deserialized JSON objects
     /// arrive as Dictionary&lt;string, object&gt; and arrays as ArrayList, which is why Main casts
     /// state["files"] to ArrayList.
     /// </summary>
@@ -63,7 +63,7 @@ internal static class HexxitServer
         {
             try
             {
-                Dictionary<string, object> history = Object(path);
+                Dictionary<string, object> history = ReadJson(path);
                 // Schema must convert to 1 and a tainted key must exist, e.g.
                 // {"schema":1,"tainted":true} gives "tainted" and {"schema":2,"tainted":false}
                 // gives "unrecognized".
@@ -105,7 +105,7 @@ internal static class HexxitServer
     /// Throws if the file is missing or its JSON is not an object, so callers rely on the outer
     /// handler in Main.
     /// </summary>
-    static Dictionary<string, object> Object(string p) { return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(p, Encoding.UTF8)); }
+    static Dictionary<string, object> ReadJson(string p) { return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(p, Encoding.UTF8)); }
     /// <summary>
     /// Collects candidates in priority order: the --java path, JAVA_HOME, every PATH entry, then
     /// recursive searches of three install folders. It returns the first existing candidate whose
@@ -171,7 +171,7 @@ internal static class HexxitServer
             string game = Path.Combine(root, "Game");
             Dictionary<string, object> start = new Dictionary<string, object>();
             string startPath = Path.Combine(root, ".hexxit/server-start.json");
-            if (File.Exists(startPath)) start = Object(startPath);
+            if (File.Exists(startPath)) start = ReadJson(startPath);
             // Command line beats the start settings file, which beats the 4 GB default.
             int ram = memArg ?? (start.ContainsKey("maxRamGB") ? Convert.ToInt32(start["maxRamGB"]) : 4);
             if (ram < 1 || ram > 64) throw new ArgumentException("RAM must be 1..64 GB");
@@ -196,7 +196,7 @@ internal static class HexxitServer
             Dictionary<string, object> historyState = HistoryState(world);
             string historyStatus = (string)historyState["status"];
             // The file must exist and name the Server role, or startup stops.
-            Dictionary<string, object> state = Object(Path.Combine(root, ".hexxit/update-state.json"));
+            Dictionary<string, object> state = ReadJson(Path.Combine(root, ".hexxit/update-state.json"));
             if ((string)state["role"] != "Server") throw new InvalidOperationException("This is not a Server installation.");
             SortedDictionary<string, string> mods = new SortedDictionary<string, string>();
             foreach (Dictionary<string, object> f in (ArrayList)state["files"])
