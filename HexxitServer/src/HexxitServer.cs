@@ -231,8 +231,8 @@ internal static class HexxitServer
                 Console.WriteLine("A meglévő világ indul. Az előzményadatok megmaradnak. / Starting the existing world; its history records are preserved.");
             }
             // Relative path; it resolves against the child's working directory, the Game folder.
-            string args26 = "libraries/net/minecraftforge/forge/26.3-66.1.5/win_args.txt";
-            if (!File.Exists(Path.Combine(game, args26))) throw new InvalidOperationException("Forge is not installed. Run the complete server installer first.");
+            string forgeArgs = "libraries/net/minecraftforge/forge/26.3-66.1.5/win_args.txt";
+            if (!File.Exists(Path.Combine(game, forgeArgs))) throw new InvalidOperationException("Forge is not installed. Run the complete server installer first.");
             // new_world comes only from the absence of level.dat, independent of the history
             // status.
             Dictionary<string, object> report = new Dictionary<string, object> { { "version", state["version"] }, { "world", level }, { "max_ram_gb", ram }, { "gui", gui }, { "port", port }, { "mods", mods }, { "preflight", true }, { "new_world", !File.Exists(Path.Combine(world, "level.dat")) }, { "structure_history", historyState }, { "guarded_start", guardedHistoryStart } };
@@ -249,7 +249,7 @@ internal static class HexxitServer
             bool pvp = !start.ContainsKey("pvp") || Convert.ToBoolean(start["pvp"]);
             // For 6 GB the arguments become "-Xms1G -Xmx6G @libraries/.../win_args.txt nogui"; the
             // @ prefix makes Java read further arguments from that file.
-            ProcessStartInfo psi = new ProcessStartInfo(java, "-Xms1G -Xmx" + ram + "G @" + args26 + (gui ? "" : " nogui")) { WorkingDirectory = game, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
+            ProcessStartInfo psi = new ProcessStartInfo(java, "-Xms1G -Xmx" + ram + "G @" + forgeArgs + (gui ? "" : " nogui")) { WorkingDirectory = game, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
             using (Process child = new Process())
             {
                 // configured makes the startup command fire at most once; inputLock keeps those
